@@ -1,0 +1,50 @@
+using System;
+
+using TELVEVIO.InfoPlatform.Core;
+using TELVEVIO.InfoPlatform.Core.Collections;
+using TELVEVIO.InfoPlatform.Core.Plugin;
+using TELVEVIO.InfoPlatform.Core.Plugin.Extensibility;
+
+namespace TELVEVIO.InfoPlatform.Services.TaskManager
+{
+    /// <summary>
+    /// Handles Cancel and Entry on individual task items, which are identified by their physical
+    /// FQN.
+    /// </summary>
+    public class TaskOperations : IOperationRequestHandler
+    {
+        public Guid InstanceId { get; set; }
+
+
+        public IOperationResult Invoke( IItem requestHandlingItem, IItem targetItem, IOperation operation, NamedValueBag parameterValues )
+        {
+            if( !(targetItem.ItemType).Equals( PackageCreator.TaskItemType ) )
+                return null;
+
+            var name = operation.Name;
+
+            switch( name )
+            {
+                case PackageCreator.CancelOpName:
+                    // Cancel falls through to the final null return, so the caller receives no
+                    // result value.
+                    TaskManager.Instance.CancelTask( targetItem.PhysicalFqn );
+                    break;
+
+                case PackageCreator.EntryOpName:
+                    // An empty answer is rejected with false without reaching the task manager.
+                    if( string.IsNullOrEmpty( parameterValues[ PackageCreator.EntryOpName ].ToString() ) )
+                        return new OperationResult( operation, false );
+                    // The result from TaskManager.Response is returned unchanged as the operation
+                    // result.
+                    var result = TaskManager.Instance.Response( targetItem.PhysicalFqn, parameterValues[ PackageCreator.EntryOpName ].ToString() );
+                    return new OperationResult( operation, result );
+
+                default: // unknown operation... nevermind
+                    return null;
+            }
+
+            return null;
+        }
+    }
+}

@@ -26,10 +26,8 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
             switch( name )
             {
                 case PackageCreator.CancelOpName:
-                    // Cancel falls through to the final null return, so the caller receives no
-                    // result value.
                     TaskManager.Instance.CancelTask( targetItem.PhysicalFqn );
-                    break;
+                    return new OperationResult( operation, "Cancel for this task execute. Wait until the task is finished." );
 
                 case PackageCreator.EntryOpName:
                     // An empty answer is rejected with false without reaching the task manager.
@@ -43,8 +41,6 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
                 default: // unknown operation... nevermind
                     return null;
             }
-
-            return null;
         }
     }
 }

@@ -66,7 +66,8 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
       #endregion
 
       /// <summary>
-      /// Returns at once if the package item already exists, so nothing below runs on a later load.
+      /// Returns at once only if the package item exists and its types are already resolved, so a
+      /// later start still resolves the types that the host kept.
       /// Any failure is logged and rethrown as InvalidOperationException.
       /// </summary>
       internal static void CreateIfNeeded()
@@ -74,7 +75,7 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
          try
          {
             var package = Item.GetInstance( PackageFqn );
-            if( package != null )
+            if( package != null && PlugInItemType != null )
                return;
 
             // The enum types must be resolved or created before CreateTask, which reads
@@ -108,9 +109,7 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
             var error = @"Error loading PlugIn TaskManager" + e.Message;
 
             Logging.Logger.Error( error );
-            // The message is passed as the format string, so braces in e.Message would make
-            // string.Format throw a FormatException here.
-            throw new InvalidOperationException( string.Format( CultureInfo.InvariantCulture, error ) );
+            throw new InvalidOperationException( string.Format( CultureInfo.InvariantCulture, "{0}", error ) );
          }
       }
 

@@ -42,6 +42,13 @@ public class TaskManagerTests : IDisposable
       Assert.Equal( 0, item[ "Progress" ] );
       Assert.Equal( "Pending", item[ "Status" ] );
       Assert.Equal( typeof( TaskOperations ), PluginGlobals.Provider.RequestHandlerRegistry.HandlerTypes[ taskType.Fqn ] );
+
+      // A later start finds the package item and the types that the host kept.
+      WellKnownItemTypes.Object.CreateItem( null, ItemType.GetPackageFqn( "TaskManager" ) );
+      PackageCreator.TaskItemType = PackageCreator.PlugInItemType = null;
+      PackageCreator.EnumStatusType = PackageCreator.EnumIconType = PackageCreator.EnumButtonsType = null;
+      plugIn.OnLoadTypeSystem();
+      Assert.NotNull( item.Invoke( "Cancel", new NamedValueBag() ) );
       item.Delete();
 
       plugIn.OnLoadTypeSystem();

@@ -22,10 +22,10 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
       internal static readonly string PackageFqn = ItemType.GetPackageFqn( PackageName );
       internal static readonly string PlugInTypeName = TELVEVIO.InfoPlatform.Core.Namespace.FQN.AppendNamePart( PackageName, PlugInName );
       internal static readonly string PlugInTypeFqn = ItemType.GetFqn( PlugInTypeName, PackageName );
-      internal static readonly string PlugInItemFqn = TELVEVIO.InfoPlatform.Core.Namespace.FQN.AppendNamePart("System.Services", PackageName);
+      internal static readonly string PlugInItemFqn = TELVEVIO.InfoPlatform.Core.Namespace.FQN.AppendNamePart( PlugInParentFqn, PackageName );
       internal static IItemType PlugInItemType;
       public const string CancelAllTasksOpName = "CancelAllTasks";
-      public const string MaxSimTasks = "MaxSimTask";
+      public const string MaxSimTaskPropName = "MaxSimTask";
       public const string TasksPropName = "Tasks";
       public const string PlugInParentFqn = "System.Services";
 
@@ -177,16 +177,16 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
 
          var cancelOp = TaskItemType.CreateOperation( CancelOpName );
          cancelOp.Description = "Cancel this Task";
-         var op1Result = cancelOp.CreateParameterType<IStringParameterType>( "Result" );
-         op1Result.Direction = ParameterDirection.Output;
+         var cancelResult = cancelOp.CreateParameterType<IStringParameterType>( "Result" );
+         cancelResult.Direction = ParameterDirection.Output;
 
          // The Entry operation takes the user's answer as a string input parameter named like the
          // operation and returns a boolean result.
          var entryOp = TaskItemType.CreateOperation( EntryOpName );
-         var op2Entry = entryOp.CreateParameterType<IStringParameterType>( EntryOpName );
-         op2Entry.Direction = ParameterDirection.Input;
-         var op2Result = entryOp.CreateParameterType<IBooleanParameterType>( "Result" );
-         op2Result.Direction = ParameterDirection.Output;
+         var entryInput = entryOp.CreateParameterType<IStringParameterType>( EntryOpName );
+         entryInput.Direction = ParameterDirection.Input;
+         var entryResult = entryOp.CreateParameterType<IBooleanParameterType>( "Result" );
+         entryResult.Direction = ParameterDirection.Output;
       }
 
       private static void CreatePlugIn()
@@ -197,17 +197,15 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
          // The plug-in type derives from the Core Service type and the well-known Object type.
          PlugInItemType = ItemType.Create( PlugInTypeName, PackageName, new List<IItemType>() { serviceTypeObject, WellKnownItemTypes.Object } );
 
-         IItemType taskItemType = (IItemType)TaskItemType;
-
          var tasksProp = PlugInItemType.CreatePropertyType<ICollectionPropertyType>( TasksPropName );
-         tasksProp.CollectionDataType.TargetItemType = taskItemType;
+         tasksProp.CollectionDataType.TargetItemType = TaskItemType;
          // Tasks is the default property, so the service item shows its tasks collection by
          // default.
          PlugInItemType.SetDefaultProperty( tasksProp );
          tasksProp.Description = "Shows all running task";
 
          // Default limit of 20 concurrent tasks.
-         var maxSimTaskProp = PlugInItemType.CreatePropertyType<IInt16PropertyType>( MaxSimTasks, 20 );
+         var maxSimTaskProp = PlugInItemType.CreatePropertyType<IInt16PropertyType>( MaxSimTaskPropName, 20 );
          maxSimTaskProp.Description = "Maximal number of simultaneous running Tasks";
 
          var cancelOp = PlugInItemType.CreateOperation( CancelAllTasksOpName );

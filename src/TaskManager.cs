@@ -149,7 +149,7 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
       {
          lock( tasks )
          {
-            var maxSimTasks = Convert.ToInt32( Item.GetInstance( PackageCreator.PlugInItemFqn )[ PackageCreator.MaxSimTasks ] );
+            var maxSimTasks = Convert.ToInt32( Item.GetInstance( PackageCreator.PlugInItemFqn )[ PackageCreator.MaxSimTaskPropName ] );
             while( running < maxSimTasks && pending.Count > 0 )
             {
                var fqn = pending[ 0 ];

@@ -42,9 +42,8 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
       {
          // Creates the single service item under System.Services only when it is missing, so
          // repeated loads do not duplicate it.
-         var PnItem = Item.GetInstance( PackageCreator.PlugInItemFqn );
-         if( PnItem == null )
-            PackageCreator.PlugInItemType.CreateItem( Property.GetProperty( "System.Services" ), "TaskManager" );
+         if( Item.GetInstance( PackageCreator.PlugInItemFqn ) == null )
+            PackageCreator.PlugInItemType.CreateItem( Property.GetProperty( PackageCreator.PlugInParentFqn ), PackageCreator.PackageName );
       }
    }
 }

@@ -19,12 +19,10 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
         {
             // Returns null for any target whose type is not the plug-in type, and for unknown
             // operation names.
-            if( !(targetItem.ItemType).Equals( PackageCreator.PlugInItemType ) )
+            if( !targetItem.ItemType.Equals( PackageCreator.PlugInItemType ) )
                 return null;
 
-            var name = operation.Name;
-
-            if( name == PackageCreator.CancelAllTasksOpName )
+            if( operation.Name == PackageCreator.CancelAllTasksOpName )
             {
                 TaskManager.Instance.CancelAllTasks();
 

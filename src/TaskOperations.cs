@@ -18,12 +18,10 @@ namespace TELVEVIO.InfoPlatform.Services.TaskManager
 
         public IOperationResult Invoke( IItem requestHandlingItem, IItem targetItem, IOperation operation, NamedValueBag parameterValues )
         {
-            if( !(targetItem.ItemType).Equals( PackageCreator.TaskItemType ) )
+            if( !targetItem.ItemType.Equals( PackageCreator.TaskItemType ) )
                 return null;
 
-            var name = operation.Name;
-
-            switch( name )
+            switch( operation.Name )
             {
                 case PackageCreator.CancelOpName:
                     TaskManager.Instance.CancelTask( targetItem.PhysicalFqn );
